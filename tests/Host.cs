@@ -92,7 +92,9 @@ namespace Tests
         internal static object Get(object owner, string field)
         {
             Type type = owner as Type ?? owner.GetType();
-            return type.GetField(field, Any).GetValue(owner is Type ? null : owner);
+            object instance = owner is Type ? null : owner;
+            FieldInfo info = type.GetField(field, Any);
+            return info != null ? info.GetValue(instance) : type.GetProperty(field, Any).GetValue(instance);
         }
 
         internal static string Capture(Action action)
