@@ -788,7 +788,8 @@ namespace MivaLia
 
         private static bool IsMergedSessionActiveForLevel(Level level)
         {
-            if (level == null || IsAlwaysExcludedLevel(level))
+            // A Vanilla round is no merged session, even on an eligible level.
+            if (level == null || IsAlwaysExcludedLevel(level) || GetModeForLevel(level) == SVMapMode.Vanilla)
             {
                 return false;
             }
