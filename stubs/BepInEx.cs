@@ -112,7 +112,9 @@ namespace BepInEx.Bootstrap
                 {
                     if (!type.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(type) && type.GetCustomAttribute<BepInPlugin>() != null)
                     {
-                        new GameObject(type.FullName).AddComponent(type);
+                        GameObject holder = new GameObject(type.FullName);
+                        UnityEngine.Object.DontDestroyOnLoad(holder);
+                        holder.AddComponent(type);
                     }
                 }
             }

@@ -55,8 +55,13 @@ public class TruckScreenText : MonoBehaviour
         typed++;
         if (typed >= pages[pageIndex].Length)
         {
+            // The next page follows the last character at once.
             isTyping = false;
             pageIndex++;
+            if (pageIndex < pages.Count)
+            {
+                InitializeTextTyping();
+            }
         }
     }
 
