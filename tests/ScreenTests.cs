@@ -27,6 +27,11 @@ namespace Tests
         {
             Object.Destroy(GameObject.Find(Marker));
             Engine.Step();
+            DisownMarker();
+        }
+
+        private static void DisownMarker()
+        {
             ModType("SVPresentation").GetField("ownsMarker", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
         }
 
@@ -78,7 +83,7 @@ namespace Tests
             Engine.Run(5f);
             Assert.Contains(ListLine, Screen);
             // A client that did not make the marker shows nothing.
-            ModType("SVPresentation").GetField("ownsMarker", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+            DisownMarker();
             world.StartRound();
             Engine.Run(5f);
             Assert.DoesNotContain(ListLine, Screen);
