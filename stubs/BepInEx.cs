@@ -126,17 +126,11 @@ namespace BepInEx.Configuration
 {
     public class ConfigEntry<T>
     {
-        public ConfigEntry(string section, string key, T value, string description)
+        public ConfigEntry(T value)
         {
-            Section = section;
-            Key = key;
             Value = value;
-            Description = description;
         }
 
-        public string Section { get; }
-        public string Key { get; }
-        public string Description { get; }
         public T Value { get; set; }
     }
 
@@ -192,7 +186,7 @@ namespace BepInEx.Configuration
             }
             lines.Add(new string[] { section, key, Format(value), Format(defaultValue), description });
             Save();
-            return new ConfigEntry<T>(section, key, value, description);
+            return new ConfigEntry<T>(value);
         }
 
         private static string Format(object value)
@@ -227,12 +221,12 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
+        private readonly string sourceName;
+
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            this.sourceName = sourceName;
         }
-
-        public string SourceName { get; }
 
         public void LogInfo(object data)
         {
@@ -251,7 +245,7 @@ namespace BepInEx.Logging
 
         private void Write(string level, object data)
         {
-            Console.WriteLine("[" + level + ":" + SourceName + "] " + data);
+            Console.WriteLine("[" + level + ":" + sourceName + "] " + data);
         }
     }
 }

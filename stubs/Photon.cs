@@ -15,12 +15,6 @@ namespace Photon.Realtime
 {
     public class Room
     {
-        public Room(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; }
         public Hashtable CustomProperties { get; } = new Hashtable();
 
         // Merged at once: there is no server to wait for.
@@ -62,7 +56,7 @@ namespace Photon.Pun
             {
                 return false;
             }
-            CurrentRoom = Rooms[roomName] = new Room(roomName);
+            CurrentRoom = Rooms[roomName] = new Room();
             IsMasterClient = true;
             return true;
         }

@@ -20,6 +20,8 @@ namespace UnityEngine
 
         public static void Step()
         {
+            // What the host destroyed between steps belongs to the frame before this one.
+            FlushDestroyed();
             Frame++;
             Now += Time.deltaTime;
             List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
@@ -56,6 +58,11 @@ namespace UnityEngine
                 }
             }
             Coroutines.RemoveAll(c => c.done);
+            FlushDestroyed();
+        }
+
+        private static void FlushDestroyed()
+        {
             while (PendingDestroy.Count > 0)
             {
                 Object target = PendingDestroy[0];
@@ -190,11 +197,6 @@ namespace UnityEngine
             get { return 1f / 32f; }
         }
 
-        public static float time
-        {
-            get { return (float)Engine.Now; }
-        }
-
         public static float timeSinceLevelLoad
         {
             get { return (float)(Engine.Now - Engine.LevelLoadedAt); }
@@ -213,11 +215,6 @@ namespace UnityEngine
         public static int Range(int minInclusive, int maxExclusive)
         {
             return maxExclusive <= minInclusive ? minInclusive : generator.Next(minInclusive, maxExclusive);
-        }
-
-        public static float Range(float minInclusive, float maxInclusive)
-        {
-            return minInclusive + (float)generator.NextDouble() * (maxInclusive - minInclusive);
         }
     }
 }

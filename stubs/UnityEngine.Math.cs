@@ -98,13 +98,6 @@ namespace UnityEngine
         {
             return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         }
-
-        public override string ToString()
-        {
-            return "(" + x.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + ", "
-                + y.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + ", "
-                + z.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + ")";
-        }
     }
 
     // Holds the Euler angles it was made from; nothing here turns vectors.

@@ -94,8 +94,10 @@ namespace Tests
             Level sunstone = NewLevel("Custom", "Level Sunstone 01.png", true);
             Assert.True(eligible(museum2));
             Assert.True(eligible(sunstone));
-            Assert.False(eligible(NewLevel("Level - Swamp", "level swamp 01", true)));
-            Assert.False(eligible(NewLevel("Level - Arctic", null, false)));
+            Level swamp = NewLevel("Level - Swamp", "level swamp 01", true);
+            Level empty = NewLevel("Level - Arctic", null, false);
+            Assert.False(eligible(swamp));
+            Assert.False(eligible(empty));
             Assert.False(eligible(Level("Shop")));
             world.Run.levelShop.Add(Level("Wizard"));
             Assert.False(eligible(Level("Wizard")));
@@ -105,7 +107,7 @@ namespace Tests
             Level extra = NewLevel("Level - Manor 02", null, true);
             List<Level> sources = (List<Level>)Call("CollectSourceLevels", Level("Museum"));
             Assert.Equal(new[] { Level("Arctic"), Level("Wizard"), Level("Museum"), Level("Manor"), museum2, sunstone, extra }, sources);
-            foreach (Level made in new[] { museum2, sunstone, extra })
+            foreach (Level made in new[] { museum2, sunstone, swamp, empty, extra })
             {
                 UnityEngine.Object.Destroy(made);
             }
