@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 using Xunit;
 
 namespace Tests
@@ -148,9 +147,8 @@ namespace Tests
             generator.Level = shop ? Level("Shop") : Level("Museum");
             world.Run.levelsCompleted = levelsCompleted;
             object[] args = { generator, 0, 0, 0 };
-            int num = (int)Plugin.GetMethod("ComputeVanillaModuleAmounts", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
-            object[] escalate = { generator, Enum.Parse(ModType("SVMapMode"), mode), num, args[1], args[2], args[3] };
-            Plugin.GetMethod("EscalateModuleBudget", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, escalate);
+            int num = (int)Call("ComputeVanillaModuleAmounts", args);
+            Call("EscalateModuleBudget", generator, Enum.Parse(ModType("SVMapMode"), mode), num, args[1], args[2], args[3]);
             int[] result = { generator.ModuleAmount, generator.DeadEndAmount, generator.ExtractionAmount, generator.SpecialAmount };
             UnityEngine.Object.Destroy(generator.gameObject);
             return result;
