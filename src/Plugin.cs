@@ -4734,7 +4734,7 @@ namespace MivaLia
                 waited = 0f;
                 // The message is sent even when typing is still running after TypingWaitMax
                 // seconds.
-                while (TruckScreenText.instance.isTyping && !TaxmanQuietStart.SuppressActive() && waited < TypingWaitMax)
+                while (TruckScreenText.instance != null && TruckScreenText.instance.isTyping && !TaxmanQuietStart.SuppressActive() && waited < TypingWaitMax)
                 {
                     waited += Time.deltaTime;
                     yield return null;

@@ -99,7 +99,7 @@ namespace MivaLia
 
             waited = 0f;
             // After 10 seconds the list is posted even if the screen is still typing.
-            while (TruckScreenText.instance.isTyping && waited < TypingWaitMax)
+            while (TruckScreenText.instance != null && TruckScreenText.instance.isTyping && waited < TypingWaitMax)
             {
                 waited += Time.deltaTime;
                 yield return null;
