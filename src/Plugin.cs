@@ -2568,7 +2568,6 @@ namespace MivaLia
                         plan.ZoneCells[startX, 0] = 0;            // starting cell belongs to zone 0
                         plan.ForcedPassage = new bool[levelWidth, levelHeight];
                         plan.ItemFreeCells = new bool[levelWidth, levelHeight];
-                        plan.ItemFreeCells = new bool[levelWidth, levelHeight];
                         plan.OptimizeAllowed = false; // the whole map is planned; vanilla optimize would rewrite it
                         zoneCount = plan.ZoneCount;
 
