@@ -415,7 +415,7 @@ namespace MivaLia
                 // Key is zone * 8 + type: zone 2 with a type value of 3 gives 19. Keys stay
                 // distinct only while every Module.Type value lies between 0 and 7. Callers pass
                 // only zone values of 0 or more.
-                long key = ((long)zone * 8L) + (int)targetType;
+                long key = zone * 8L + (int)targetType;
                 CategoryUsage usage;
                 if (!usageByKey.TryGetValue(key, out usage) || usage == null)
                 {
@@ -1067,8 +1067,7 @@ namespace MivaLia
                             continue;
                         }
 
-                        object dictObj = f.GetValue(pool);
-                        System.Collections.IDictionary dict = dictObj as System.Collections.IDictionary;
+                        IDictionary dict = f.GetValue(pool) as IDictionary;
                         if (dict == null)
                         {
                             continue;
@@ -3111,11 +3110,11 @@ namespace MivaLia
 
                         // Column x sits at (x - levelWidth/2) tiles, so the centre column is at x
                         // = 0. Row y is centred at (y + 0.5) tiles, so row 0 begins at z = 0.
-                        float tileSizeF = (float)(LevelGenerator.ModuleWidth * LevelGenerator.TileSize);
+                        float tileSizeF = LevelGenerator.ModuleWidth * LevelGenerator.TileSize;
                         Vector3 position = new Vector3(
-                            (float)x * tileSizeF - (float)(levelWidth / 2) * tileSizeF,
+                            x * tileSizeF - (levelWidth / 2) * tileSizeF,
                             0f,
-                            (float)y * tileSizeF + tileSizeF / 2f);
+                            y * tileSizeF + tileSizeF / 2f);
 
                         // Rotation is decided before spawning because it depends only on the grid,
                         // not on the chosen room.
@@ -3208,13 +3207,7 @@ namespace MivaLia
         {
             const int conflictImprovePasses = 2;
 
-            int passes = conflictImprovePasses;
-            if (passes <= 0)
-            {
-                return;
-            }
-
-            for (int pass = 0; pass < passes; pass++)
+            for (int pass = 0; pass < conflictImprovePasses; pass++)
             {
                 bool changed = false;
                 for (int x = 0; x < width; x++)
@@ -3546,16 +3539,15 @@ namespace MivaLia
                 // A valid DebugModule always replaces the planned room.
                 PrefabRef chosenPrefab = IsValidPrefabRef(debugModule) ? debugModule : entry.PrefabRef;
 
-                GameObject newRoom = SpawnRoomObject(chosenPrefab, position, Quaternion.Euler(rotation));
-                spawned = newRoom;
-                if (newRoom != null)
+                spawned = SpawnRoomObject(chosenPrefab, position, Quaternion.Euler(rotation));
+                if (spawned != null)
                 {
                     if (generator.LevelParent != null)
                     {
-                        newRoom.transform.parent = generator.LevelParent.transform;
+                        spawned.transform.parent = generator.LevelParent.transform;
                     }
 
-                    Module module = newRoom.GetComponent<Module>();
+                    Module module = spawned.GetComponent<Module>();
                     if (module == null)
                     {
                         if (DebugLog != null && DebugLog.Value && LogSource != null)
