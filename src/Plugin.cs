@@ -2495,7 +2495,7 @@ namespace MivaLia
                     // cannot hold one cell per zone plus every bridge. With 4 zones, 10 modules
                     // keep length 2 (4 + 2*3), 8 modules drop to 1 (4 + 3), and 6 turn bridges
                     // off.
-                    int bridgeBandTarget = 2;
+                    int bridgeBandTarget = DistrictConnectorHallwaysValue;
                     List<Level> orderedSources = CollectSourceLevels(level);
                     ListExtension.Shuffle<Level>(orderedSources);
                     // Only Districts splits the map. With one zone, bridge bands stay off, so
@@ -2541,8 +2541,8 @@ namespace MivaLia
                     // placed later.
                     int startX = levelWidth / 2;
                     int startY = 0;
-                    levelGrid[startX, 0].active = true;
-                    levelGrid[startX, 0].first = true;
+                    levelGrid[startX, startY].active = true;
+                    levelGrid[startX, startY].first = true;
 
                     // The start tile spends one module of the budget and is the first cell of zone
                     // 0.
@@ -2564,7 +2564,7 @@ namespace MivaLia
                                 plan.ZoneCells[i, j] = -2;
                             }
                         }
-                        plan.ZoneCells[startX, 0] = 0;            // starting cell belongs to zone 0
+                        plan.ZoneCells[startX, startY] = 0;       // starting cell belongs to zone 0
                         plan.ForcedPassage = new bool[levelWidth, levelHeight];
                         plan.ItemFreeCells = new bool[levelWidth, levelHeight];
                         plan.OptimizeAllowed = false; // the whole map is planned; vanilla optimize would rewrite it
