@@ -871,12 +871,12 @@ namespace MivaLia
 
             // FindObjectsOfTypeAll also returns assets that are not in a loaded scene, so levels
             // outside the rotation can join if they pass the whitelist.
-            Level[] boundLevels = Resources.FindObjectsOfTypeAll<Level>();
-            if (boundLevels != null)
+            Level[] loadedLevels = Resources.FindObjectsOfTypeAll<Level>();
+            if (loadedLevels != null)
             {
-                for (int i = 0; i < boundLevels.Length; i++)
+                for (int i = 0; i < loadedLevels.Length; i++)
                 {
-                    AddSourceLevelIfEligible(result, boundLevels[i]);
+                    AddSourceLevelIfEligible(result, loadedLevels[i]);
                 }
             }
 
@@ -1437,12 +1437,12 @@ namespace MivaLia
                     AddValuableSourceLevelIfEligible(result, RunManager.instance.levels[i]);
                 }
             }
-            Level[] boundLevels = Resources.FindObjectsOfTypeAll<Level>();
-            if (boundLevels != null)
+            Level[] loadedLevels = Resources.FindObjectsOfTypeAll<Level>();
+            if (loadedLevels != null)
             {
-                for (int i = 0; i < boundLevels.Length; i++)
+                for (int i = 0; i < loadedLevels.Length; i++)
                 {
-                    AddValuableSourceLevelIfEligible(result, boundLevels[i]);
+                    AddValuableSourceLevelIfEligible(result, loadedLevels[i]);
                 }
             }
             AddValuableSourceLevelIfEligible(result, baseLevel);
@@ -1752,34 +1752,34 @@ namespace MivaLia
         {
             // A ModuleAmount of 4 or less keeps the generator's own count and zero dead ends and
             // extractions.
-            int num = generator.ModuleAmount;
+            int moduleAmount = generator.ModuleAmount;
             deadEndAmount = 0;
             extractionAmount = 0;
             specialAmount = (generator.Level != null) ? generator.Level.ModulesSpecialAmount : 0;
-            if (num > 4)
+            if (moduleAmount > 4)
             {
                 // Five modules at the start, plus one per completed level up to 10. Past nine
                 // completed levels, one more per level, up to five more. For 12 completed levels:
                 // 10 + 3 = 13.
-                num = Mathf.Min(5 + RunManager.instance.levelsCompleted, 10);
+                moduleAmount = Mathf.Min(5 + RunManager.instance.levelsCompleted, 10);
                 if (RunManager.instance.levelsCompleted >= 10)
                 {
-                    num += Mathf.Min(RunManager.instance.levelsCompleted - 9, 5);
+                    moduleAmount += Mathf.Min(RunManager.instance.levelsCompleted - 9, 5);
                 }
                 // DebugLevelSize scales the count, rounding up.
-                num = Mathf.CeilToInt(num * generator.DebugLevelSize);
+                moduleAmount = Mathf.CeilToInt(moduleAmount * generator.DebugLevelSize);
                 if (GetDebugModule(generator) == null)
                 {
                     // Dead ends are a third of the modules, rounded up, and extractions step with
                     // size. For 8 modules: 3 dead ends, 2 extractions. For 13: 5 and 3.
-                    deadEndAmount = Mathf.CeilToInt(num / 3f);
-                    if (num >= 15)
+                    deadEndAmount = Mathf.CeilToInt(moduleAmount / 3f);
+                    if (moduleAmount >= 15)
                         extractionAmount = 4;
-                    else if (num >= 10)
+                    else if (moduleAmount >= 10)
                         extractionAmount = 3;
-                    else if (num >= 8)
+                    else if (moduleAmount >= 8)
                         extractionAmount = 2;
-                    else if (num >= 6)
+                    else if (moduleAmount >= 6)
                         extractionAmount = 1;
                 }
             }
@@ -1790,8 +1790,8 @@ namespace MivaLia
             }
             // The counts are written back into the generator right away, so later vanilla stages
             // see them even when the budget is not escalated.
-            ApplyVanillaAmounts(generator, num, deadEndAmount, extractionAmount, specialAmount);
-            return num;
+            ApplyVanillaAmounts(generator, moduleAmount, deadEndAmount, extractionAmount, specialAmount);
+            return moduleAmount;
         }
 
         // Long Run uses a deeper budget than LevelsCompleted-only vanilla. The other merged
@@ -1799,7 +1799,7 @@ namespace MivaLia
         private static void EscalateModuleBudget(
             LevelGenerator generator,
             SVMapMode mode,
-            ref int num,
+            ref int moduleAmount,
             ref int deadEndAmount,
             ref int extractionAmount,
             ref int specialAmount)
@@ -1821,27 +1821,27 @@ namespace MivaLia
             {
                 // Long Run length: 8 + 2.5 per completed level, clamped to 10..60. At 4 completed
                 // that is 18 rooms.
-                int longRunExtra = Mathf.Min(60, Mathf.Max(10, 8 + Mathf.RoundToInt(levelsCompleted * 2.5f)));
+                int longRunLength = Mathf.Min(60, Mathf.Max(10, 8 + Mathf.RoundToInt(levelsCompleted * 2.5f)));
                 // A Long Run budget that is not larger than vanilla leaves every vanilla amount in
                 // place.
-                if (longRunExtra <= num)
+                if (longRunLength <= moduleAmount)
                 {
                     return;
                 }
-                num = longRunExtra;
+                moduleAmount = longRunLength;
                 if (bareCustomBudget)
                 {
                     deadEndAmount = 0;
                     // One extraction per roomGap rooms, kept between 3 and 6. 18 rooms with a gap
                     // of 5.4 give 3.
-                    extractionAmount = Mathf.Clamp(Mathf.RoundToInt(num / roomGap), 3, 6);
+                    extractionAmount = Mathf.Clamp(Mathf.RoundToInt(moduleAmount / roomGap), 3, 6);
                     specialAmount = 0;
                 }
-                ApplyVanillaAmounts(generator, num, deadEndAmount, extractionAmount, specialAmount);
+                ApplyVanillaAmounts(generator, moduleAmount, deadEndAmount, extractionAmount, specialAmount);
                 if (DebugLog != null && DebugLog.Value && LogSource != null)
                 {
                     LogSource.LogInfo("[PrivoNex] Maps: long run budget for level "
-                        + (levelsCompleted + 1) + " -> rooms " + num + ", "
+                        + (levelsCompleted + 1) + " -> rooms " + moduleAmount + ", "
                         + roomGap.ToString("0.#") + " room gap, extraction " + extractionAmount);
                 }
                 return;
@@ -1849,31 +1849,31 @@ namespace MivaLia
 
             // Two extra modules per level past the fifth. At 8 completed levels, 10 vanilla
             // modules become 16.
-            int extraModules = num + Mathf.Max(0, levelsCompleted - 5) * 2;
-            if (extraModules <= num)
+            int escalatedAmount = moduleAmount + Mathf.Max(0, levelsCompleted - 5) * 2;
+            if (escalatedAmount <= moduleAmount)
             {
                 return;
             }
             // The cap of 60 applies after the growth. A vanilla count already at or above the cap
             // keeps its values.
-            extraModules = Mathf.Min(60, extraModules);
-            if (extraModules <= num)
+            escalatedAmount = Mathf.Min(60, escalatedAmount);
+            if (escalatedAmount <= moduleAmount)
             {
                 return;
             }
-            num = extraModules;
+            moduleAmount = escalatedAmount;
             if (bareCustomBudget)
             {
                 // For 16 modules at 8 completed levels: ceil(16/3) = 6 dead ends, and extraction
                 // stays 3, since 16 / 6.8 rounds to 2, below vanilla's 3.
-                deadEndAmount = Mathf.CeilToInt(num / 3f);
-                extractionAmount = Mathf.Max(extractionAmount, Mathf.Min(6, Mathf.RoundToInt(num / roomGap)));
+                deadEndAmount = Mathf.CeilToInt(moduleAmount / 3f);
+                extractionAmount = Mathf.Max(extractionAmount, Mathf.Min(6, Mathf.RoundToInt(moduleAmount / roomGap)));
             }
-            ApplyVanillaAmounts(generator, num, deadEndAmount, extractionAmount, specialAmount);
+            ApplyVanillaAmounts(generator, moduleAmount, deadEndAmount, extractionAmount, specialAmount);
             if (DebugLog != null && DebugLog.Value && LogSource != null)
             {
                 LogSource.LogInfo("[PrivoNex] Maps: budget escalated for level "
-                    + (levelsCompleted + 1) + " -> modules " + num
+                    + (levelsCompleted + 1) + " -> modules " + moduleAmount
                     + ", dead ends " + deadEndAmount + ", extraction " + extractionAmount
                     + ", special " + specialAmount);
             }
@@ -1939,31 +1939,31 @@ namespace MivaLia
         private static void ModeSetExtractionTile(
             SVMapPlan plan,
             LevelGenerator.Tile[,] levelGrid,
-            Module.Type _type,
-            LevelGenerator.Tile _tile,
-            List<LevelGenerator.Tile> _extractionTiles,
-            List<LevelGenerator.Tile> _possibleExtractionTiles)
+            Module.Type type,
+            LevelGenerator.Tile tile,
+            List<LevelGenerator.Tile> extractionTiles,
+            List<LevelGenerator.Tile> possibleExtractionTiles)
         {
-            _tile.type = _type;
-            _tile.active = true;
-            _extractionTiles.Add(_tile);
-            _possibleExtractionTiles.Remove(_tile);
+            tile.type = type;
+            tile.active = true;
+            extractionTiles.Add(tile);
+            possibleExtractionTiles.Remove(tile);
             // The scan restarts after each removal because removing from the list shifts the
             // indexes.
-            bool flag = false;
-            while (!flag)
+            bool done = false;
+            while (!done)
             {
-                flag = true;
-                for (int i = 0; i < _possibleExtractionTiles.Count; i++)
+                done = true;
+                for (int i = 0; i < possibleExtractionTiles.Count; i++)
                 {
-                    LevelGenerator.Tile possibleExtractionTile = _possibleExtractionTiles[i];
-                    if (ModeGridGetTile(levelGrid, possibleExtractionTile.x, possibleExtractionTile.y - 1) == _tile
-                        || ModeGridGetTile(levelGrid, possibleExtractionTile.x + 1, possibleExtractionTile.y) == _tile
-                        || ModeGridGetTile(levelGrid, possibleExtractionTile.x, possibleExtractionTile.y + 1) == _tile
-                        || ModeGridGetTile(levelGrid, possibleExtractionTile.x - 1, possibleExtractionTile.y) == _tile)
+                    LevelGenerator.Tile possibleExtractionTile = possibleExtractionTiles[i];
+                    if (ModeGridGetTile(levelGrid, possibleExtractionTile.x, possibleExtractionTile.y - 1) == tile
+                        || ModeGridGetTile(levelGrid, possibleExtractionTile.x + 1, possibleExtractionTile.y) == tile
+                        || ModeGridGetTile(levelGrid, possibleExtractionTile.x, possibleExtractionTile.y + 1) == tile
+                        || ModeGridGetTile(levelGrid, possibleExtractionTile.x - 1, possibleExtractionTile.y) == tile)
                     {
-                        _possibleExtractionTiles.Remove(possibleExtractionTile);
-                        flag = false;
+                        possibleExtractionTiles.Remove(possibleExtractionTile);
+                        done = false;
                         break;
                     }
                 }
@@ -1984,10 +1984,10 @@ namespace MivaLia
             // grid (-2) makes the side room a bridge cell, which any map may fill.
             for (int k = 0; k < dx.Length; k++)
             {
-                LevelGenerator.Tile n = Plugin.ModeGridGetTile(levelGrid, _tile.x + dx[k], _tile.y + dy[k]);
+                LevelGenerator.Tile n = Plugin.ModeGridGetTile(levelGrid, tile.x + dx[k], tile.y + dy[k]);
                 if (n != null && n.active)
                 {
-                    inherit = plan.GetZone(_tile.x + dx[k], _tile.y + dy[k]);
+                    inherit = plan.GetZone(tile.x + dx[k], tile.y + dy[k]);
                     if (inherit != -2)
                     {
                         break;
@@ -2001,7 +2001,7 @@ namespace MivaLia
             {
                 inherit = -1;
             }
-            plan.SetZone(_tile.x, _tile.y, inherit);
+            plan.SetZone(tile.x, tile.y, inherit);
         }
 
         // True when the cell is a straight vertical or horizontal corridor, as the vanilla
@@ -2440,8 +2440,8 @@ namespace MivaLia
                 int specialAmount;
                 // Vanilla amounts are computed and written first. EscalateModuleBudget then only
                 // raises them.
-                int num = ComputeVanillaModuleAmounts(generator, out deadEndAmount, out extractionAmount, out specialAmount);
-                EscalateModuleBudget(generator, mode, ref num, ref deadEndAmount, ref extractionAmount, ref specialAmount);
+                int moduleAmount = ComputeVanillaModuleAmounts(generator, out deadEndAmount, out extractionAmount, out specialAmount);
+                EscalateModuleBudget(generator, mode, ref moduleAmount, ref deadEndAmount, ref extractionAmount, ref specialAmount);
 
                 bool longRunMode = mode == SVMapMode.LongRun;
                 bool districtsMode = mode == SVMapMode.Districts;
@@ -2471,9 +2471,9 @@ namespace MivaLia
                     }
                     // Three columns keep a free column on each side of the path for extraction
                     // rooms. The extra two rows leave room above the path, which fills rows
-                    // 0..num-1. 18 rooms need a height of 20.
+                    // 0..moduleAmount-1. 18 rooms need a height of 20.
                     levelWidth = Mathf.Max(3, levelWidth);
-                    levelHeight = Mathf.Max(levelHeight, num + 2);
+                    levelHeight = Mathf.Max(levelHeight, moduleAmount + 2);
                     generator.LevelWidth = levelWidth;
                     generator.LevelHeight = levelHeight;
 
@@ -2484,7 +2484,7 @@ namespace MivaLia
                     int pathX = levelWidth / 2;
                     levelGrid[pathX, 0].active = true;
                     levelGrid[pathX, 0].first = true;
-                    for (int i = 1; i < num; i++)
+                    for (int i = 1; i < moduleAmount; i++)
                     {
                         levelGrid[pathX, i].active = true;
                     }
@@ -2501,8 +2501,8 @@ namespace MivaLia
                     // Only Districts splits the map. With one zone, bridge bands stay off, so
                     // AllRandom and Stairs get a plan without zones, and optimize stays allowed.
                     int zoneTargetCount = districtsMode ? orderedSources.Count : 1;
-                    bool bridgeBandsActive = num >= 4 && zoneTargetCount >= 2;
-                    while (bridgeBandsActive && bridgeBandTarget > 0 && num < zoneTargetCount + bridgeBandTarget * (zoneTargetCount - 1))
+                    bool bridgeBandsActive = moduleAmount >= 4 && zoneTargetCount >= 2;
+                    while (bridgeBandsActive && bridgeBandTarget > 0 && moduleAmount < zoneTargetCount + bridgeBandTarget * (zoneTargetCount - 1))
                     {
                         bridgeBandTarget--;
                     }
@@ -2511,15 +2511,15 @@ namespace MivaLia
                         bridgeBandsActive = false;
                     }
 
-                    int bridgeBandTotal = 0;
+                    int zoneCellTotal = 0;
                     int bridgeBandCells;
                     if (bridgeBandsActive)
                     {
                         bridgeBandCells = bridgeBandTarget * (zoneTargetCount - 1);
                         // Cells left for the zones themselves once bridges are counted. 16
                         // modules, 4 zones and band 2 give 6 bridge cells and 10 zone cells.
-                        bridgeBandTotal = (num - bridgeBandCells);
-                        if (bridgeBandTotal < zoneTargetCount)
+                        zoneCellTotal = moduleAmount - bridgeBandCells;
+                        if (zoneCellTotal < zoneTargetCount)
                         {
                             bridgeBandsActive = false;
                         }
@@ -2531,8 +2531,8 @@ namespace MivaLia
 
                     // The grid grows so the random walk has room. For 16 modules, at least 10 rows
                     // and 8 columns.
-                    levelHeight = Mathf.Max(levelHeight, Mathf.CeilToInt(num / 2f) + 2);
-                    levelWidth = generator.LevelWidth = Mathf.Max(levelWidth, Mathf.CeilToInt(num / 3f) + 2);
+                    levelHeight = Mathf.Max(levelHeight, Mathf.CeilToInt(moduleAmount / 2f) + 2);
+                    levelWidth = generator.LevelWidth = Mathf.Max(levelWidth, Mathf.CeilToInt(moduleAmount / 3f) + 2);
                     generator.LevelHeight = levelHeight;
 
                     levelGrid = AllocateModeGrid(generator, levelWidth, levelHeight);
@@ -2546,7 +2546,7 @@ namespace MivaLia
 
                     // The start tile spends one module of the budget and is the first cell of zone
                     // 0.
-                    int remaining = num - 1;
+                    int remaining = moduleAmount - 1;
                     int zoneIndex = 0;      // starting zone
                     int zoneCell = 1;       // cells already placed in the current zone
                     int[] zoneQuota = null; // per-zone cell quota (districts)
@@ -2572,8 +2572,8 @@ namespace MivaLia
 
                         // Remainder cells go to the lowest zones: 10 cells over 4 zones gives 3,
                         // 3, 2, 2.
-                        int quotaBase = bridgeBandTotal / zoneCount;
-                        int quotaExtra = bridgeBandTotal - quotaBase * zoneCount;
+                        int quotaBase = zoneCellTotal / zoneCount;
+                        int quotaExtra = zoneCellTotal - quotaBase * zoneCount;
                         zoneQuota = new int[zoneCount];
                         for (int z = 0; z < zoneCount; z++)
                         {
@@ -2584,13 +2584,13 @@ namespace MivaLia
                     int generateY = startY;
                     // Bridge cells not yet spent. Each bridge uses bridgeBandTarget of them, so at
                     // most zoneCount - 1 bridges are built.
-                    int currentBridgeCellNow = bridgeBandsActive ? bridgeBandCells : 0;
+                    int bridgeCellsLeft = bridgeBandsActive ? bridgeBandCells : 0;
 
                     while (remaining > 0)
                     {
                         // A bridge starts only once the current zone has met its quota, bridge
                         // cells remain, and the current zone is not the last one.
-                        if (bridgeBandsActive && zoneIndex < zoneCount - 1 && zoneCell >= zoneQuota[zoneIndex] && currentBridgeCellNow >= bridgeBandTarget)
+                        if (bridgeBandsActive && zoneIndex < zoneCount - 1 && zoneCell >= zoneQuota[zoneIndex] && bridgeCellsLeft >= bridgeBandTarget)
                         {
                             bool bridgeSpawned = false;
                             int dx = 0;
@@ -2607,8 +2607,8 @@ namespace MivaLia
                                 }
                                 dx = 0;
                                 dy = 0;
-                                int axis = UnityEngine.Random.Range(0, 4);
-                                switch (axis)
+                                int direction = UnityEngine.Random.Range(0, 4);
+                                switch (direction)
                                 {
                                     case 0: dx = -1; break;
                                     case 1: dx = 1; break;
@@ -2652,7 +2652,7 @@ namespace MivaLia
                             {
                                 zoneIndex++;
                                 zoneCell = 0;
-                                currentBridgeCellNow -= bridgeBandTarget;
+                                bridgeCellsLeft -= bridgeBandTarget;
 
                                 // The next zone starts one more step in the same direction, so the
                                 // bridge stays a straight run. If that cell is blocked, the next
@@ -2793,17 +2793,17 @@ namespace MivaLia
                     // border is the path column. Extraction rooms sit one column to its left or
                     // right.
                     int border = levelWidth / 2;
-                    // The first min(5, num/3) and last min(3, num/4) rows are kept free of
-                    // extractions. When the remaining span is shorter than the number of rooms,
-                    // both margins drop to 1.
-                    int rawStartY = Mathf.Min(5, num / 3);
-                    int rawEndY = Mathf.Min(3, num / 4);
-                    if (num - rawStartY - rawEndY < extractionAmountLeft)
+                    // The first min(5, moduleAmount/3) and last min(3, moduleAmount/4) rows are kept
+                    // free of extractions. When the remaining span is shorter than the number of
+                    // rooms, both margins drop to 1.
+                    int rawStartY = Mathf.Min(5, moduleAmount / 3);
+                    int rawEndY = Mathf.Min(3, moduleAmount / 4);
+                    if (moduleAmount - rawStartY - rawEndY < extractionAmountLeft)
                     {
                         rawStartY = 1;
                         rawEndY = 1;
                     }
-                    int spanY = num - rawStartY - rawEndY;
+                    int spanY = moduleAmount - rawStartY - rawEndY;
                     for (int i = 1; i <= extractionAmountLeft; i++)
                     {
                         // Rooms are spread evenly over the span. For 20 rooms and 4 extractions:
