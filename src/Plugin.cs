@@ -351,7 +351,7 @@ namespace MivaLia
                 MergedPools pools;
                 if (!zonePoolByLevel.TryGetValue(source, out pools) || pools == null)
                 {
-                    pools = BuildCurrentLevelPools(source);
+                    pools = BuildZonePools(source);
                     zonePoolByLevel[source] = pools;
                 }
                 return pools;
@@ -3642,7 +3642,7 @@ namespace MivaLia
         }
 
         // One district's own rooms for a single map (per-zone pools).
-        private static MergedPools BuildCurrentLevelPools(Level level)
+        private static MergedPools BuildZonePools(Level level)
         {
             // Normal rooms are filtered by the Districts hall names. Passage, dead-end, extraction
             // and special rooms come from the map in full.
@@ -3747,7 +3747,7 @@ namespace MivaLia
 
                 // Only door objects under the switch's NotConnectedParent are removed, and only on
                 // sides the module does not connect.
-                DisableOuterDoorObjects(propSwitch.NotConnectedParent, module, propSwitch.ConnectionSide);
+                DestroyOuterDoorObjects(propSwitch.NotConnectedParent, module, propSwitch.ConnectionSide);
             }
 
             EnsureClosedSideBlockers(module);
@@ -4119,14 +4119,14 @@ namespace MivaLia
 
             return current != null ? current.gameObject : candidate;
         }
-        private static void DisableOuterDoorObjects(GameObject root, Module module, ModulePropSwitch.Connection side)
+        private static void DestroyOuterDoorObjects(GameObject root, Module module, ModulePropSwitch.Connection side)
         {
             if (root == null)
             {
                 return;
             }
 
-            HashSet<int> disabledTargets = new HashSet<int>();
+            HashSet<int> destroyedTargets = new HashSet<int>();
             Transform[] transforms = root.GetComponentsInChildren<Transform>(true);
             for (int i = 0; i < transforms.Length; i++)
             {
@@ -4149,12 +4149,12 @@ namespace MivaLia
                 }
 
                 int targetId = target.GetInstanceID();
-                if (disabledTargets.Contains(targetId))
+                if (destroyedTargets.Contains(targetId))
                 {
                     continue;
                 }
 
-                disabledTargets.Add(targetId);
+                destroyedTargets.Add(targetId);
                 GameObject.Destroy(target);
             }
         }
