@@ -407,7 +407,7 @@ namespace MivaLia
                     return false;
                 }
                 // Only force passage on genuine straight corridors (see VanillaPassageTopologyHolds).
-                return Plugin.VanillaPassageTopologyHolds(generator, levelGrid, x, y);
+                return VanillaPassageTopologyHolds(generator, levelGrid, x, y);
             }
 
             public CategoryUsage GetUsage(Module.Type targetType, int zone)
@@ -1693,7 +1693,7 @@ namespace MivaLia
             ModesByLevel[level] = mode;
             if (DebugLog != null && DebugLog.Value && LogSource != null)
             {
-                LogSource.LogInfo("[PrivoNex] Maps: level " + SafeLevelName(level) + " mode = " + Plugin.ModeToString(mode));
+                LogSource.LogInfo("[PrivoNex] Maps: level " + SafeLevelName(level) + " mode = " + ModeToString(mode));
             }
         }
 
@@ -1728,7 +1728,7 @@ namespace MivaLia
 
         private static SVMapPlan GetPlanForGenerator(LevelGenerator generator)
         {
-            SVMapPlan plan = Plugin.ActivePlan;
+            SVMapPlan plan = ActivePlan;
             if (plan == null || generator == null)
             {
                 return null;
@@ -1984,7 +1984,7 @@ namespace MivaLia
             // grid (-2) makes the side room a bridge cell, which any map may fill.
             for (int k = 0; k < dx.Length; k++)
             {
-                LevelGenerator.Tile n = Plugin.ModeGridGetTile(levelGrid, tile.x + dx[k], tile.y + dy[k]);
+                LevelGenerator.Tile n = ModeGridGetTile(levelGrid, tile.x + dx[k], tile.y + dy[k]);
                 if (n != null && n.active)
                 {
                     inherit = plan.GetZone(tile.x + dx[k], tile.y + dy[k]);
@@ -2016,15 +2016,15 @@ namespace MivaLia
             // The start tile counts as open below, toward the truck. A start tile with only a room
             // above therefore still qualifies as a vertical corridor.
             bool first = levelGrid[x, y] != null && levelGrid[x, y].first;
-            bool vertical = Plugin.GridCheckActive(generator, levelGrid, x, y + 1)
-                    && (Plugin.GridCheckActive(generator, levelGrid, x, y - 1) || first)
-                    && !Plugin.GridCheckActive(generator, levelGrid, x + 1, y)
-                    && !Plugin.GridCheckActive(generator, levelGrid, x - 1, y);
+            bool vertical = GridCheckActive(generator, levelGrid, x, y + 1)
+                    && (GridCheckActive(generator, levelGrid, x, y - 1) || first)
+                    && !GridCheckActive(generator, levelGrid, x + 1, y)
+                    && !GridCheckActive(generator, levelGrid, x - 1, y);
             bool horizontal = !first
-                    && Plugin.GridCheckActive(generator, levelGrid, x + 1, y)
-                    && Plugin.GridCheckActive(generator, levelGrid, x - 1, y)
-                    && !Plugin.GridCheckActive(generator, levelGrid, x, y + 1)
-                    && !Plugin.GridCheckActive(generator, levelGrid, x, y - 1);
+                    && GridCheckActive(generator, levelGrid, x + 1, y)
+                    && GridCheckActive(generator, levelGrid, x - 1, y)
+                    && !GridCheckActive(generator, levelGrid, x, y + 1)
+                    && !GridCheckActive(generator, levelGrid, x, y - 1);
             return vertical || horizontal;
         }
 
@@ -2736,7 +2736,7 @@ namespace MivaLia
 
                 // Published before the first yield, so the start-room and module stages of this
                 // pass find the plan through GetPlanForGenerator.
-                Plugin.ActivePlan = plan;
+                ActivePlan = plan;
                 yield return null;
 
                 // Candidates for side rooms are empty cells with exactly one active neighbour, so
@@ -2895,13 +2895,13 @@ namespace MivaLia
                 generator.State = LevelGenerator.LevelState.StartRoom;
                 Level level = generator.Level;
                 MergedPools mergedPools = ResolveStartRoomPools(generator, level);
-                Plugin.RoomEntry chosenEntry = null;
+                RoomEntry chosenEntry = null;
                 PrefabRef debugStartRoom = GetDebugStartRoom(generator);
 
                 // A valid DebugStartRoom always wins over every pool.
                 if (IsValidPrefabRef(debugStartRoom))
                 {
-                    chosenEntry = new Plugin.RoomEntry(debugStartRoom, level);
+                    chosenEntry = new RoomEntry(debugStartRoom, level);
                 }
                 else
                 {
@@ -3034,12 +3034,12 @@ namespace MivaLia
                         }
                         plannedTypes[x, y] = targetType;
 
-                        Plugin.RoomEntry chosenEntry;
+                        RoomEntry chosenEntry;
                         // Debug module cells still yield once each, so the frame pacing matches
                         // the normal path.
                         if (debugForced)
                         {
-                            chosenEntry = new Plugin.RoomEntry(debugModule, level);
+                            chosenEntry = new RoomEntry(debugModule, level);
                             plannedEntries[x, y] = chosenEntry;
                             yield return null;
                             continue;
@@ -3057,7 +3057,7 @@ namespace MivaLia
                             bool hasZonePool = false;
                             if (zonePools != null)
                             {
-                                CategoryPool zonePool = Plugin.GetPoolForType(zonePools, targetType);
+                                CategoryPool zonePool = GetPoolForType(zonePools, targetType);
                                 hasZonePool = zonePool != null && zonePool.Entries != null && zonePool.Entries.Count > 0;
                             }
                             if (hasZonePool)
